@@ -518,10 +518,8 @@ namespace SqlServerStub
         /// </summary>
         private static byte[] VarChar(string Text)
         {
-            byte[] Bytes = Encoding.Unicode.GetBytes(Text);
-            byte[] Result = new byte[Bytes.Length + 1];
+            byte[] Result = VarByte(Encoding.Unicode.GetBytes(Text));
             Result[0] = (byte)Text.Length;
-            Bytes.CopyTo(Result, 1);
             return Result;
         }
 
