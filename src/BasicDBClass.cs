@@ -441,11 +441,14 @@ namespace CommonLib
                 {
                     intReturnValue = -1;
                 }
-                m_DbConnection.Close();
+                if (m_DbCommand.Transaction == null)
+                    m_DbConnection.Close();
                 return intReturnValue;
             }
             catch
             {
+                if (m_DbCommand.Transaction == null)
+                    m_DbConnection.Close();
                 return -1;
             }
         }
@@ -478,11 +481,14 @@ namespace CommonLib
                 {
                     intReturnValue = -1;
                 }
-                m_DbConnection.Close();
+                if (m_DbCommand.Transaction == null)
+                    m_DbConnection.Close();
                 return intReturnValue;
             }
             catch
             {
+                if (m_DbCommand.Transaction == null)
+                    m_DbConnection.Close();
                 return -1;
             }
         }
@@ -508,13 +514,16 @@ namespace CommonLib
                 {
                     m_DbDataAdapter.FillSchema(dtTemp, SchemaType.Source);
                     m_DbDataAdapter.Fill(dtTemp);
-                    m_DbConnection.Close();
+                    if (m_DbCommand.Transaction == null)
+                        m_DbConnection.Close();
                 }
 
                 return dtTemp;
             }
             catch
             {
+                if (m_DbCommand.Transaction == null)
+                    m_DbConnection.Close();
                 return null;
             }
         }

@@ -205,13 +205,16 @@ namespace CommonLib.Tests
                 Assert.False(Books.TransactionCommit());
                 Assert.False(Books.TransactionRollback());
 
+                // raw SQL runs inside the transaction too
                 Committed.TransactionBegin();
                 Committed.InsertRecord(new Book { Title = "Kim" });
-                Committed.InsertRecord(new Book { Title = "Ulysses" });
+                Assert.Equal(1, Committed.exec("INSERT INTO [TranBook] ([Title]) VALUES ('Ulysses')"));
+                Assert.Equal(4, Committed.exec_value("SELECT COUNT(*) FROM [TranBook]"));
+                Assert.Equal(4, Committed.execToTable("SELECT * FROM [TranBook]").Rows.Count);
                 Assert.True(Committed.TransactionCommit());
 
                 RolledBack.TransactionBegin();
-                RolledBack.InsertRecord(new Book { Title = "Walden" });
+                Assert.Equal(1, RolledBack.exec("INSERT INTO [TranBook] ([Title]) VALUES ('Walden')"));
                 RolledBack.InsertRecord(new Book { Title = "Beloved" });
                 Assert.True(RolledBack.TransactionRollback());
 
