@@ -617,12 +617,14 @@ namespace CommonLib
         /// <returns>bool</returns>
         public bool InsertRecord(T Record, string tabName, ref int ReturnID)
         {
+            string OwnTableName = m_TableName;
             m_TableName = tabName;
             bool bResult = false;
             string InsertSql;
             SqlParameter[] InsertSqlParameter = null;
 
             MarkInsertSql(Record, out InsertSql, out InsertSqlParameter);
+            m_TableName = OwnTableName;
             if (InsertSql != string.Empty && InsertSqlParameter != null)
             {
                 m_DbCommand.CommandText = InsertSql + ";SELECT SCOPE_IDENTITY() as NewID";
@@ -660,12 +662,14 @@ namespace CommonLib
         /// <returns></returns>
         public bool UpdateRecord(T Record, string TableName, int ID)
         {
+            string OwnTableName = m_TableName;
             m_TableName = TableName;
             bool bResult = false;
             string UpdateSql;
             SqlParameter[] UpdateSqlParameter = null;
 
             MarkUpdateSql(Record, string.Format("ID={0}", ID), out UpdateSql, out UpdateSqlParameter);
+            m_TableName = OwnTableName;
             if (UpdateSql != string.Empty && UpdateSqlParameter != null)
             {
                 m_DbCommand.CommandText = UpdateSql;

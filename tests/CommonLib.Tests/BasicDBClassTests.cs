@@ -104,9 +104,10 @@ namespace CommonLib.Tests
                 Assert.Equal(368, Kim["Pages"]);
                 Assert.Equal(DBNull.Value, Kim["InPrint"]);
 
-                // the instance keeps the table it names from then on
+                // the named table is for that call only
                 Assert.True(Books.InsertRecord(new Book { Title = "Walden" }, "InsertOther", ref OtherID));
                 Assert.Equal("Walden", Others.SelectRecordByID(OtherID).Rows[0]["Title"]);
+                Assert.Equal("Kim", Books.SelectRecordByID(OtherID).Rows[0]["Title"]);
             }
         }
 
@@ -157,9 +158,10 @@ namespace CommonLib.Tests
                 Assert.Equal(new object[] { 1, "Dune", 500, true, DBNull.Value, 1 }, Table.Select("ID = 1")[0].ItemArray);
                 Assert.Equal(9.99m, Table.Select("ID = 2")[0]["Price"]);
 
-                // the instance keeps the table it names from then on
+                // the named table is for that call only
                 Assert.True(Books.UpdateRecord(new Book { Title = "Persuasion" }, "UpdateOther", 2));
                 Assert.Equal(new[] { "Dune", "Persuasion" }, Titles(Others.SelectAllRecords()));
+                Assert.Equal(new[] { "Dune", "Emma" }, Titles(Books.SelectAllRecords()));
             }
         }
 
