@@ -675,8 +675,7 @@ namespace CommonLib
                 m_DbCommand.CommandText = UpdateSql;
                 m_DbCommand.Parameters.Clear();
                 m_DbCommand.Parameters.AddRange(UpdateSqlParameter);
-                OpenConnection();
-                if (m_DbCommand.ExecuteNonQuery() > 0)
+                if (OpenConnection() && m_DbCommand.ExecuteNonQuery() > 0)
                     bResult = true;
                 else
                     bResult = false;
@@ -709,8 +708,7 @@ namespace CommonLib
                 m_DbCommand.CommandText = UpdateSql;
                 m_DbCommand.Parameters.Clear();
                 m_DbCommand.Parameters.AddRange(UpdateSqlParameter);
-                OpenConnection();
-                if (m_DbCommand.ExecuteNonQuery() > 0)
+                if (OpenConnection() && m_DbCommand.ExecuteNonQuery() > 0)
                     bResult = true;
                 else
                     bResult = false;
@@ -744,8 +742,7 @@ namespace CommonLib
                 m_DbCommand.CommandText = UpdateSql;
                 m_DbCommand.Parameters.Clear();
                 m_DbCommand.Parameters.AddRange(UpdateSqlParameter);
-                OpenConnection();
-                if (m_DbCommand.ExecuteNonQuery() > 0)
+                if (OpenConnection() && m_DbCommand.ExecuteNonQuery() > 0)
                     bResult = true;
                 else
                     bResult = false;
