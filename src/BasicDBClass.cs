@@ -33,10 +33,8 @@ namespace CommonLib
         /// </summary>
         public BasicDBClass(string TableName)
         {
-            string ConnectionString = ConnStr.connStr;
-            ConnectionString = ConnStr.connStr;
             m_TableName = '[' + TableName + ']';
-            m_DbConnection = new SqlConnection(ConnectionString);
+            m_DbConnection = new SqlConnection(ConnStr.connStr);
             m_DbCommand = new SqlCommand();
             m_DbCommand.Connection = m_DbConnection;
             m_DbDataAdapter = new SqlDataAdapter(m_DbCommand);
@@ -47,11 +45,9 @@ namespace CommonLib
         /// <param name="TableName">資料庫中表格名稱</param>
         public BasicDBClass(string TableName, string TableViewName)
         {
-            string ConnectionString = ConnStr.connStr;
-            ConnectionString = ConnStr.connStr;
             m_TableName = '[' + TableName + ']';
             m_TableViewName = '[' + TableViewName + ']';
-            m_DbConnection = new SqlConnection(ConnectionString);
+            m_DbConnection = new SqlConnection(ConnStr.connStr);
 
             m_DbCommand = new SqlCommand();
             m_DbCommand.Connection = m_DbConnection;
@@ -66,8 +62,7 @@ namespace CommonLib
         public void TransactionBegin()
         {
             m_DbConnection.Open();
-            SqlTransaction TempSqlTransacion = m_DbConnection.BeginTransaction();
-            m_DbCommand.Transaction = TempSqlTransacion;
+            m_DbCommand.Transaction = m_DbConnection.BeginTransaction();
         }
         #endregion
 
