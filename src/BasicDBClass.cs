@@ -582,7 +582,7 @@ namespace CommonLib
                 m_DbCommand.Parameters.AddRange(InsertSqlParameter);
                 if (OpenConnection())
                 {
-                    ReturnID = (int)(Convert.ToInt32(m_DbCommand.ExecuteScalar()));
+                    ReturnID = Convert.ToInt32(m_DbCommand.ExecuteScalar());
                     if (ReturnID != 0)
                         bResult = true;
                     else
@@ -627,7 +627,7 @@ namespace CommonLib
                 m_DbCommand.Parameters.AddRange(InsertSqlParameter);
                 if (OpenConnection())
                 {
-                    ReturnID = (int)(Convert.ToInt32(m_DbCommand.ExecuteScalar()));
+                    ReturnID = Convert.ToInt32(m_DbCommand.ExecuteScalar());
                     if (ReturnID != 0)
                         bResult = true;
                     else
